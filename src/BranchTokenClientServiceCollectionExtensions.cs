@@ -30,7 +30,7 @@ namespace Calravex.BranchAuth.Client;
 /// public sealed class GoodsReceivedClient(HttpClient http,
 ///                                         IBranchTokenClient tokens)
 /// {
-///     public async Task<ReceiveGoodsResponse?> ReceiveAsync(
+///     public async Task&lt;ReceiveGoodsResponse?&gt; ReceiveAsync(
 ///         ReceiveGoodsRequest request, CancellationToken ct)
 ///     {
 ///         var token = await tokens.GetAsync(

@@ -5,6 +5,7 @@ namespace Calravex.BranchAuth.Client;
 /// <summary>
 /// Source-generated JSON metadata for the broker wire records.
 /// </summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
 [JsonSerializable(typeof(TokenRequest))]
 [JsonSerializable(typeof(TokenResponse))]
 [JsonSerializable(typeof(ErrorResponse))]
