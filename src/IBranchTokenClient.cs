@@ -34,6 +34,9 @@ public sealed class BranchTokenClient(
     // Read here so that a bad configuration fails when the client is resolved, not on first use.
     private readonly BranchTokenClientOptions _options = options.Value;
 
+    // "token" under BrokerUrl, whether or not BrokerUrl ends with a slash.
+    private readonly Uri _tokenUrl = new(options.Value.BrokerUrl!.AbsoluteUri.TrimEnd('/') + "/token");
+
     private readonly ConcurrentDictionary<(int, int, string), (string Token, DateTimeOffset RenewAt)> _cache = new();
 
     /// <inheritdoc/>
@@ -45,11 +48,10 @@ public sealed class BranchTokenClient(
             return cached.Token;
 
         var bearer = await GetCallerTokenAsync(cancellationToken);
-        var brokerUrl = new Uri(_options.BrokerUrl!.ToString().TrimEnd('/') + "/token");
         TokenResponse response;
         try
         {
-            response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, brokerUrl)
+            response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, _tokenUrl)
             {
                 Content = JsonContent.Create(new TokenRequest(companyId, branchId, scope),
                                              ClientJsonContext.Default.TokenRequest),
