@@ -63,7 +63,7 @@ public static class BranchTokenClientServiceCollectionExtensions
         // A missing section binds nothing and leaves defaults, which the validation in the core
         // method then rejects when the options are first resolved.
         services.AddOptions<BranchTokenClientOptions>()
-            .Bind(configuration.GetSection("BranchTokenClient"));
+            .Bind(configuration.GetSection(BranchTokenClientOptions.SectionName));
         return services.AddBranchTokenClientCore();
     }
 
